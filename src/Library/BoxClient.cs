@@ -11,8 +11,6 @@ using Box.V2.Config;
 using Box.V2.Exceptions;
 using Box.V2.Managers;
 using Box.V2.Models;
-using Box.V2.Models.Request;
-using Box.V2.Services;
 using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.OAuth;

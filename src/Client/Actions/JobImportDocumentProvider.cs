@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PriraTor.Connectors.Box.Client.Logic;
 using PriraTor.Connectors.Box.Library;
 using PriraTor.Connectors.Box.UI;
 using PriraTor.Connectors.Sdk.Client;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PriraTor.Connectors.Box.Client.Logic;
 using PriraTor.Connectors.Box.Library;
 using PriraTor.Connectors.Box.UI;
 using PriraTor.Connectors.Sdk.Client;

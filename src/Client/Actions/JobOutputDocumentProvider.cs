@@ -1,5 +1,4 @@
 using System;
-using PriraTor.Connectors.Box.Client.Logic;
 using PriraTor.Connectors.Box.Library;
 using PriraTor.Connectors.Box.UI;
 using PriraTor.Connectors.Sdk.Client;

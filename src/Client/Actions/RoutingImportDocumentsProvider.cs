@@ -8,12 +8,9 @@ using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.UI.BrowseWindow;
 using PriraTor.Connectors.Sdk.Extensions;
 using Box.V2.Models;
-using PriraTor.Connectors.Sdk.Client.ConnectionSettings;
 using PriraTor.Connectors.Sdk.UI.BrowseWindow.Presenters;
 using PriraTor.Connectors.Sdk.UI.Shared.Common;
-using PriraTor.Connectors.Box.Client.ConnectionSettings;
 using PriraTor.Connectors.Box.UI;
-using PriraTor.Connectors.Sdk.UI.Wpf;
 using PriraTor.Connectors.Box.Library;
 using System.Windows.Forms;
 

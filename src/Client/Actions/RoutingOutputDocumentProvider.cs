@@ -4,13 +4,10 @@ using System;
 using PriraTor.Connectors.Sdk.Client.Actions;
 using PriraTor.Connectors.Sdk.UI.BrowseWindow;
 using PriraTor.Connectors.Sdk.Extensions;
-using PriraTor.Connectors.Box.Client.ConnectionSettings;
-using PriraTor.Connectors.Box.Client.Common.Authentication;
 using Box.V2.Models;
 using PriraTor.Connectors.Sdk.UI.BrowseWindow.Presenters;
 using PriraTor.Connectors.Box.UI;
 using PriraTor.Connectors.Box.Library;
-using PriraTor.Connectors.Sdk.UI.Wpf;
 
 namespace PriraTor.Connectors.Box.Client.Actions
 {

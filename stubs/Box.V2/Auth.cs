@@ -1,0 +1,39 @@
+// Stand-in for the Box SDK's authentication types (Box.V2.Auth): what src/ calls, no more.
+using System;
+using System.Threading.Tasks;
+
+namespace Box.V2.Auth
+{
+    /// <summary>The tokens that requests are made with.</summary>
+    public class OAuthSession
+    {
+        public OAuthSession(string access_token, string refresh_token, int expires_in, string token_type)
+        {
+            AccessToken = access_token;
+            RefreshToken = refresh_token;
+            ExpiresIn = expires_in;
+            TokenType = token_type;
+        }
+
+        public string AccessToken { get; }
+        public string RefreshToken { get; }
+        public int ExpiresIn { get; }
+        public string TokenType { get; }
+    }
+
+    public class SessionAuthenticatedEventArgs : EventArgs
+    {
+        public OAuthSession Session { get; set; }
+    }
+
+    /// <summary>Where the client gets its session, and a new one when a request is refused.</summary>
+    public interface IAuthRepository
+    {
+        OAuthSession Session { get; }
+        event EventHandler SessionInvalidated;
+        event EventHandler<SessionAuthenticatedEventArgs> SessionAuthenticated;
+        Task<OAuthSession> AuthenticateAsync(string authCode);
+        Task LogoutAsync();
+        Task<OAuthSession> RefreshAccessTokenAsync(string accessToken);
+    }
+}
