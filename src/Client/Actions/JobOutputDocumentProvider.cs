@@ -31,8 +31,8 @@ namespace PriraTor.Connectors.Box.Client.Actions
         }
 
         /// <summary>
-        /// OK on upload success. A failed upload yields NoMapping, while a client creation failure
-        /// or an exception yields Error.
+        /// OK on upload success. A failed upload, a client creation failure or an exception yields
+        /// Error.
         /// </summary>
         public ActionResult OutputDocument(IContext context, ISettings connection_settings, ISettings output_settings, string document_path, IDocumentReferenceCollection document_references, IDocumentInfo document_info)
         {
@@ -56,8 +56,8 @@ namespace PriraTor.Connectors.Box.Client.Actions
                     return ActionResult.OK;
                 }
 
-                // A failed upload ends here without logging anything.
-                return ActionResult.NoMapping;
+                // A failed upload is an error; BoxClient has logged its cause.
+                return ActionResult.Error;
             }
             catch (Exception ex)
             {

@@ -54,10 +54,8 @@ namespace PriraTor.Connectors.Box.Client.Actions
                 // and that null id is passed through to the upload.
                 var result = client.UploadFileAsync(document_path, settings.OutputFolder?.Id).GetAwaiter().GetResult();
 
-                // A failed upload that throws no exception returns Disabled rather than Failed,
-                // and nothing is logged for it. Only exceptions produce Failed together with a log
-                // entry.
-                return result.Success ? ActionResult.Success : ActionResult.Disabled;
+                // A failed upload is a failure; BoxClient has logged its cause.
+                return result.Success ? ActionResult.Success : ActionResult.Failed;
             }
             catch (Exception ex)
             {          

@@ -76,15 +76,15 @@ namespace PriraTor.Connectors.Box.Service.Actions
 
         // download the file to temporary location
         var temp_path = Path.GetTempPath();
-        // The temp folder is passed as the destination and the call returns only a file name, so
-        // the full path is rebuilt from the same temp_path below. The flag is forwarded here, so
+        // The temp folder is passed as the destination and the call returns the downloaded path,
+        // whose file name goes to the host; the full path is rebuilt from the same temp_path below. The flag is forwarded here, so
         // any remote delete is decided inside this call, before the local file has been opened.
         var download_result = await client.DownloadFileAsync(node_id, temp_path, settings.DeleteOnDownload).ConfigureAwait(false);
 
         if (!download_result.Success)
           return new GetContentStreamResult(StatusCodes.Error, download_result.ErrorMessage);
         
-        var file_name = download_result.Value;
+        var file_name = Path.GetFileName(download_result.Value);
         var full_path = Path.Combine(temp_path, file_name);
 
         context.LogDebugMessage(LogLevel.Verbose, "Downloaded file from Box: " + node_id);

@@ -77,9 +77,7 @@ namespace PriraTor.Connectors.Box.Service.Actions
         if (!metadata_result.Success)
         {
           context.LogDebugMessage(LogLevel.Warning, metadata_result.ErrorMessage);
-          // This reuses action_result.Status from the logon step, which already passed the check
-          // above, not a status from the metadata call.
-          return new LookupValuesResult(action_result.Status, metadata_result.ErrorMessage);
+          return new LookupValuesResult(StatusCodes.Error, metadata_result.ErrorMessage);
         }
 
         var metadata_template = metadata_result.Value;
@@ -167,9 +165,7 @@ namespace PriraTor.Connectors.Box.Service.Actions
         if (!metadata_result.Success)
         {
           context.LogDebugMessage(LogLevel.Warning, metadata_result.ErrorMessage);
-          // Same as above: the status passed back on failure comes from the logon step, not from
-          // the template call.
-          return new LookupValuesResult(action_result.Status, metadata_result.ErrorMessage);
+          return new LookupValuesResult(StatusCodes.Error, metadata_result.ErrorMessage);
         }
 
         var metadata_template = metadata_result.Value;
@@ -259,7 +255,7 @@ namespace PriraTor.Connectors.Box.Service.Actions
         if (!metadata_result.Success)
         {
           context.LogDebugMessage(LogLevel.Warning, metadata_result.ErrorMessage);
-          return new LookupValuesResult(action_result.Status, metadata_result.ErrorMessage);
+          return new LookupValuesResult(StatusCodes.Error, metadata_result.ErrorMessage);
         }
 
         var metadata_template = metadata_result.Value;
@@ -320,8 +316,7 @@ namespace PriraTor.Connectors.Box.Service.Actions
         if (!metadata_result.Success)
         {
           context.LogDebugMessage(LogLevel.Warning, metadata_result.ErrorMessage);
-          // On failure the status passed back is still the logon step's, reused here.
-          return new LookupValuesResult(action_result.Status, metadata_result.ErrorMessage);
+          return new LookupValuesResult(StatusCodes.Error, metadata_result.ErrorMessage);
         }
 
         var metadata_template = metadata_result.Value;
