@@ -100,7 +100,7 @@ namespace PriraTor.Connectors.Box.Tests
 
         /// <summary>The metadata that the account keeps with a file, by template.</summary>
         public JToken Metadata(string file_id) =>
-            JArray.Parse(System.IO.File.ReadAllText(Path.Combine(Account, "items.json"))).Single(x => (string)x["Id"] == file_id)["Metadata"];
+            JObject.Parse(System.IO.File.ReadAllText(Path.Combine(Account, "items.json")))["Entries"].Single(x => (string)x["Id"] == file_id)["Metadata"];
 
         public List<string> Downloaded() => Directory.GetFiles(Output).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToList();
 

@@ -1,6 +1,7 @@
 // Stand-in for the Box service: the account that the replacement SDK works on, kept as plain JSON
 // and plain files in the folder named by BOX_ACCOUNT_DIR (box-account in the temp folder when unset).
-//   items.json               every folder and file: id, type, name, parent id, and a file's metadata
+//   items.json               the last id given, and every folder and file: id, type, name, parent
+//                            id, and a file's metadata
 //   content/<id>             a file's content; its last-write time is the file's ContentModifiedAt
 //   metadata_templates.json  the enterprise's metadata templates, in Box's field names
 // The root folder, id "0", is not listed in items.json.
@@ -28,8 +29,15 @@ namespace Box.V2
             public Dictionary<string, Dictionary<string, object>> Metadata { get; set; }
         }
 
+        private class Items
+        {
+            public long LastId { get; set; }
+            public List<Entry> Entries { get; set; } = new List<Entry>();
+        }
+
         private readonly string _directory;
-        private readonly List<Entry> _items;
+        private readonly Items _account;
+        private List<Entry> Entries => _account.Entries;
 
         public BoxAccount()
         {
@@ -41,12 +49,12 @@ namespace Box.V2
             Directory.CreateDirectory(Path.Combine(_directory, "content"));
 
             var items_path = Path.Combine(_directory, "items.json");
-            _items = File.Exists(items_path) ? JsonConvert.DeserializeObject<List<Entry>>(File.ReadAllText(items_path)) : new List<Entry>();
+            _account = File.Exists(items_path) ? JsonConvert.DeserializeObject<Items>(File.ReadAllText(items_path)) : new Items();
         }
 
         private void Save()
         {
-            File.WriteAllText(Path.Combine(_directory, "items.json"), JsonConvert.SerializeObject(_items, Formatting.Indented));
+            File.WriteAllText(Path.Combine(_directory, "items.json"), JsonConvert.SerializeObject(_account, Formatting.Indented));
         }
 
         private string ContentPath(string id) => Path.Combine(_directory, "content", id);
@@ -55,7 +63,7 @@ namespace Box.V2
 
         private Entry Find(string id, string type)
         {
-            return _items.FirstOrDefault(x => x.Id == id && x.Type == type)
+            return Entries.FirstOrDefault(x => x.Id == id && x.Type == type)
                 ?? throw Error(HttpStatusCode.NotFound, $"No {type} with id '{id}'");
         }
 
@@ -73,7 +81,7 @@ namespace Box.V2
             {
                 throw Error(HttpStatusCode.BadRequest, "An item needs a name");
             }
-            if (_items.Any(x => x.Parent == parent_id && x.Id != own_id && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)))
+            if (Entries.Any(x => x.Parent == parent_id && x.Id != own_id && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)))
             {
                 throw Error(HttpStatusCode.Conflict, $"An item named '{name}' already exists in this folder");
             }
@@ -83,9 +91,8 @@ namespace Box.V2
         {
             CheckFolder(parent_id);
             CheckNameIsFree(parent_id, name);
-            var next_id = _items.Select(x => long.Parse(x.Id)).DefaultIfEmpty(0).Max() + 1;
-            var entry = new Entry { Id = next_id.ToString(), Type = type, Name = name, Parent = parent_id };
-            _items.Add(entry);
+            var entry = new Entry { Id = (++_account.LastId).ToString(), Type = type, Name = name, Parent = parent_id };
+            Entries.Add(entry);
             return entry;
         }
 
@@ -116,7 +123,7 @@ namespace Box.V2
         public List<BoxItem> Children(string folder_id)
         {
             CheckFolder(folder_id);
-            return _items.Where(x => x.Parent == folder_id).OrderBy(x => x.Type == "folder" ? 0 : 1).ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
+            return Entries.Where(x => x.Parent == folder_id).OrderBy(x => x.Type == "folder" ? 0 : 1).ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(ToItem).ToList();
         }
 
@@ -164,7 +171,7 @@ namespace Box.V2
             var removed = new List<Entry> { Find(id, type) };
             for (var i = 0; i < removed.Count; i++)
             {
-                removed.AddRange(_items.Where(x => x.Parent == removed[i].Id));
+                removed.AddRange(Entries.Where(x => x.Parent == removed[i].Id));
             }
             if (removed.Count > 1 && !recursive)
             {
@@ -172,7 +179,7 @@ namespace Box.V2
             }
             foreach (var entry in removed)
             {
-                _items.Remove(entry);
+                Entries.Remove(entry);
                 File.Delete(ContentPath(entry.Id));
             }
             Save();
@@ -185,7 +192,7 @@ namespace Box.V2
             bool IsUnder(Entry entry) =>
                 entry.Parent != null && (ancestor_folder_ids.Contains(entry.Parent) || (entry.Parent != ROOT_ID && IsUnder(Find(entry.Parent, "folder"))));
 
-            return _items.Where(x => x.Name.IndexOf(query ?? "", StringComparison.OrdinalIgnoreCase) >= 0)
+            return Entries.Where(x => x.Name.IndexOf(query ?? "", StringComparison.OrdinalIgnoreCase) >= 0)
                 .Where(x => type == null || x.Type == type)
                 .Where(x => ancestor_folder_ids == null || IsUnder(x))
                 .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
