@@ -10,21 +10,12 @@ namespace Box.V2.Auth
         public OAuthSession(string access_token, string refresh_token, int expires_in, string token_type)
         {
             AccessToken = access_token;
-            RefreshToken = refresh_token;
-            ExpiresIn = expires_in;
-            TokenType = token_type;
         }
 
         public string AccessToken { get; }
-        public string RefreshToken { get; }
-        public int ExpiresIn { get; }
-        public string TokenType { get; }
     }
 
-    public class SessionAuthenticatedEventArgs : EventArgs
-    {
-        public OAuthSession Session { get; set; }
-    }
+    public class SessionAuthenticatedEventArgs : EventArgs { }
 
     /// <summary>Where the client gets its session, and a new one when a request is refused.</summary>
     public interface IAuthRepository

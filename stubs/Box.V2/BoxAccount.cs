@@ -101,12 +101,12 @@ namespace Box.V2
             var parent = entry.Parent == ROOT_ID ? GetFolder(ROOT_ID) : ToItem(Find(entry.Parent, "folder"));
             if (entry.Type == "folder")
             {
-                return new BoxFolder { Id = entry.Id, Type = entry.Type, Name = entry.Name, Parent = (BoxFolder)parent };
+                return new BoxFolder { Id = entry.Id, Name = entry.Name, Parent = (BoxFolder)parent };
             }
             var content = new FileInfo(ContentPath(entry.Id));
             return new BoxFile
             {
-                Id = entry.Id, Type = entry.Type, Name = entry.Name, Parent = (BoxFolder)parent,
+                Id = entry.Id, Name = entry.Name, Parent = (BoxFolder)parent,
                 Size = content.Exists ? content.Length : 0,
                 ContentModifiedAt = content.Exists ? content.LastWriteTime : (DateTime?)null
             };
@@ -114,7 +114,7 @@ namespace Box.V2
 
         public BoxFolder GetFolder(string id)
         {
-            return id == ROOT_ID ? new BoxFolder { Id = ROOT_ID, Type = "folder", Name = "All Files" } : (BoxFolder)ToItem(Find(id, "folder"));
+            return id == ROOT_ID ? new BoxFolder { Id = ROOT_ID, Name = "All Files" } : (BoxFolder)ToItem(Find(id, "folder"));
         }
 
         public BoxFile GetFile(string id) => (BoxFile)ToItem(Find(id, "file"));

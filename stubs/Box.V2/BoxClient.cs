@@ -15,7 +15,6 @@ namespace Box.V2
 
         public BoxClient(BoxConfig config, IAuthRepository auth_repository)
         {
-            Config = config;
             Auth = auth_repository;
             _session = auth_repository.Session;
             FilesManager = new BoxFilesManager(this);
@@ -24,7 +23,6 @@ namespace Box.V2
             MetadataManager = new BoxMetadataManager(this);
         }
 
-        public BoxConfig Config { get; }
         public IAuthRepository Auth { get; }
         public BoxFilesManager FilesManager { get; }
         public BoxFoldersManager FoldersManager { get; }

@@ -5,15 +5,7 @@ namespace Box.V2.Config
 {
     public class BoxConfig
     {
-        public BoxConfig(string client_id, string client_secret, Uri redirect_uri)
-        {
-            ClientId = client_id;
-            ClientSecret = client_secret;
-            RedirectUri = redirect_uri;
-        }
-
-        public string ClientId { get; }
-        public string ClientSecret { get; }
-        public Uri RedirectUri { get; }
+        /// <summary>The OAuth client; the stand-in sign-in doesn't check it.</summary>
+        public BoxConfig(string client_id, string client_secret, Uri redirect_uri) { }
     }
 }

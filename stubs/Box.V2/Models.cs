@@ -8,7 +8,6 @@ namespace Box.V2.Models
     public class BoxItem
     {
         public string Id { get; set; }
-        public string Type { get; set; }
         public string Name { get; set; }
         /// <summary>Null at the root.</summary>
         public BoxFolder Parent { get; set; }

@@ -56,9 +56,7 @@ namespace PriraTor.Connectors.Sdk.Client
 
     public class SafeWindowHandle
     {
-        public object Window { get; private set; }
-
-        public static SafeWindowHandle FromWindow(object window) => new SafeWindowHandle { Window = window };
+        public static SafeWindowHandle FromWindow(object window) => new SafeWindowHandle();
     }
 
     /// <summary>The desktop client's context: no owner window, the modes as set.</summary>

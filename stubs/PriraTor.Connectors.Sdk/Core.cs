@@ -120,7 +120,6 @@ namespace PriraTor.Connectors.Sdk.Core
         public string Name { get; set; }
         /// <summary>text, password, list, browse or checkbox.</summary>
         public string Kind { get; set; }
-        public string[] Values { get; set; }
         public string Value { get; set; }
         public bool Visible { get; set; } = true;
         public string CheckedValue { get; set; } = "true";
@@ -148,14 +147,14 @@ namespace PriraTor.Connectors.Sdk.Core
         public event EventHandler<SettingsInitialisedEventArgs> InitialisedForEdit;
         public event EventHandler<SettingChangingEventArgs> SettingChanging;
 
-        private void Add(string id, string name, string kind, string value, string[] values = null)
+        private void Add(string id, string name, string kind, string value)
         {
             _settings.RemoveAll(x => x.Id == id);
-            _settings.Add(new Setting { Id = id, Name = name, Kind = kind, Value = value, Values = values });
+            _settings.Add(new Setting { Id = id, Name = name, Kind = kind, Value = value });
         }
 
         public void AddListSetting(string settingId, string settingName, string description, ConnectorEditModes editMode, string defaultValue, string[] values) =>
-            Add(settingId, settingName, "list", defaultValue, values);
+            Add(settingId, settingName, "list", defaultValue);
 
         public void AddTextSetting(string settingId, string settingName, string description = "", ConnectorTextBoxValidations validation = ConnectorTextBoxValidations.None, string defaultValue = "") =>
             Add(settingId, settingName, "text", defaultValue);
@@ -281,7 +280,6 @@ namespace PriraTor.Connectors.Sdk.Core
         public string Name { get; set; }
         public string Value { get; set; }
         public string SelectedType { get; set; }
-        public bool HasBrowseButton { get; set; }
     }
 
     /// <summary>The host's field set: the built-in fields, custom fields, and custom field sets below it.</summary>
@@ -302,7 +300,7 @@ namespace PriraTor.Connectors.Sdk.Core
         public IFieldSetDefinition AddField(string name, string default_value, bool is_system, string[] available_types, string selected_type,
             int min_length = 0, int max_length = 0, ValueRequiredTypes value_required = default, bool has_browse_button = false)
         {
-            _fields.Add(new Field { Name = name, Value = default_value, SelectedType = selected_type, HasBrowseButton = has_browse_button });
+            _fields.Add(new Field { Name = name, Value = default_value, SelectedType = selected_type });
             return this;
         }
 

@@ -42,16 +42,13 @@ namespace PriraTor.Connectors.Sdk.OAuth
         public AuthorizationServer(Uri authorization_endpoint, Uri token_endpoint)
         {
             AuthorizationEndpoint = authorization_endpoint;
-            TokenEndpoint = token_endpoint;
         }
 
         public Uri AuthorizationEndpoint { get; }
-        public Uri TokenEndpoint { get; }
     }
 
     public interface IAuthorizationProvider
     {
-        GrantTypes GrantType { get; }
         AuthorizationServer Server { get; }
     }
 
@@ -59,12 +56,11 @@ namespace PriraTor.Connectors.Sdk.OAuth
     {
         private class AuthorizationProvider : IAuthorizationProvider
         {
-            public GrantTypes GrantType { get; set; }
             public AuthorizationServer Server { get; set; }
         }
 
         public static IAuthorizationProvider Create(GrantTypes grant_type, AuthorizationServer server) =>
-            new AuthorizationProvider { GrantType = grant_type, Server = server };
+            new AuthorizationProvider { Server = server };
     }
 
     public static class TokenSerializer
@@ -102,11 +98,9 @@ namespace PriraTor.Connectors.Sdk.OAuth
     {
         public SessionData(OAuthClient client, OAuthToken token)
         {
-            Client = client;
             Token = token;
         }
 
-        public OAuthClient Client { get; }
         public OAuthToken Token { get; set; }
     }
 
