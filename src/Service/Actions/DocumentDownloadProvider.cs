@@ -77,8 +77,9 @@ namespace PriraTor.Connectors.Box.Service.Actions
         // download the file to temporary location
         var temp_path = Path.GetTempPath();
         // The temp folder is passed as the destination and the call returns the downloaded path,
-        // whose file name goes to the host; the full path is rebuilt from the same temp_path below. The flag is forwarded here, so
-        // any remote delete is decided inside this call, before the local file has been opened.
+        // whose file name goes to the host; the full path is rebuilt from the same temp_path
+        // below. The flag is forwarded here, so any remote delete is decided inside this call,
+        // before the local file has been opened.
         var download_result = await client.DownloadFileAsync(node_id, temp_path, settings.DeleteOnDownload).ConfigureAwait(false);
 
         if (!download_result.Success)
