@@ -47,7 +47,7 @@ Settings are kept in box-example-settings.json (BOX_EXAMPLE_SETTINGS names anoth
             : new Dictionary<string, Dictionary<string, string>>();
         string Option(string name) => args.SkipWhile(x => x != name).Skip(1).FirstOrDefault();
         IEnumerable<string> Options(string name) => args.Select((x, i) => (x, i)).Where(x => x.x == name && x.i + 1 < args.Length).Select(x => args[x.i + 1]);
-        var assignments = args.Where((x, i) => x.Contains("=") && !x.StartsWith("--") && (i == 0 || !args[i - 1].StartsWith("--"))).ToList();
+        var assignments = args.Where((x, i) => x.Contains("=") && !x.StartsWith("--") && (i == 0 || !args[i - 1].StartsWith("--") || args[i - 1] == "--routing" || args[i - 1] == "--service")).ToList();
 
         var context = new ClientContext { RoutingMode = args.Contains("--routing"), RunningAsService = args.Contains("--service") };
         var client_connector = new PriraTor.Connectors.Box.Client.Connector();
