@@ -182,7 +182,7 @@ namespace PriraTor.Connectors.Box.Tests
             using (var host = new Host())
             {
                 var folder = host.Folder("Docs");
-                var (upload, settings) = host.ClientAction<IUploadDocument>("UploadDocument", "CreateMissingFolders", "true");
+                var (upload, settings) = host.ClientAction<IUploadDocument>("UploadDocument");
                 var fields = new FieldSet();
                 upload.GetBuiltinUploadFields(host.Context, host.Connection, settings, fields);
                 Assert.Equal(new[] { "Folder", "Sub Folder Name", "Name", "Metadata Type" }, fields.Select(x => x.Name));

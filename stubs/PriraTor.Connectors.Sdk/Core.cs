@@ -111,7 +111,7 @@ namespace PriraTor.Connectors.Sdk.Core
         void AddPasswordSetting(string settingId, string settingName, string description, string defaultValue = "");
         void AddBrowseSetting(string settingId, string settingName, string description = "", ConnectorBrowseButtons buttons = ConnectorBrowseButtons.None,
             ConnectorEditModes editMode = ConnectorEditModes.Editable, string defaultValue = "", string displayValue = "", string hint = "");
-        void AddCheckBoxSetting(string settingId, string settingName, string description = "", string checkedValue = "true", string uncheckedValue = "false", bool defaultValue = false);
+        void AddCheckBoxSetting(string settingId, string settingName, string description = "", string checkedValue = "true", string uncheckedValue = "false", bool defaultValue = true);
     }
 
     public class Setting : ISetting
@@ -166,7 +166,7 @@ namespace PriraTor.Connectors.Sdk.Core
             ConnectorEditModes editMode = ConnectorEditModes.Editable, string defaultValue = "", string displayValue = "", string hint = "") =>
             Add(settingId, settingName, "browse", defaultValue);
 
-        public void AddCheckBoxSetting(string settingId, string settingName, string description = "", string checkedValue = "true", string uncheckedValue = "false", bool defaultValue = false)
+        public void AddCheckBoxSetting(string settingId, string settingName, string description = "", string checkedValue = "true", string uncheckedValue = "false", bool defaultValue = true)
         {
             Add(settingId, settingName, "checkbox", defaultValue ? checkedValue : uncheckedValue);
             _settings.Last().CheckedValue = checkedValue;
