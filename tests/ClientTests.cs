@@ -39,11 +39,14 @@ namespace PriraTor.Connectors.Box.Tests
             using (var host = new Host())
             {
                 host.File("a.pdf");
+                host.Connection["OAuthRegistration"].Value = "Custom";
+                host.Connection["ClientId"].Value = "custom-app";
                 var (browse, settings) = host.ClientAction<IKfiBrowse>("BrowseDocuments");
                 host.Answer("choose 1", "choose 1", "choose 1");
 
                 Assert.Equal(ActionResult.OK, browse.ShowBrowseDialog(host.Context, host.Connection, settings, new List<string>(), new List<string>()));
                 Assert.Equal("", host.Connection["AuthorisationToken"].Value);
+                Assert.Contains("as OAuth client 'custom-app'", host.Out.ToString());
 
                 host.Context.RoutingMode = true;
                 Assert.Equal(ActionResult.OK, browse.ShowBrowseDialog(host.Context, host.Connection, settings, new List<string>(), new List<string>()));

@@ -104,12 +104,13 @@ namespace PriraTor.Connectors.Box.Client
                 var settings = new Settings();
                 settings.Load(connection_settings);
 
-                // The built-in client id and secret are always used here, even when the Custom
-                // registration is selected; only the redirect URI comes from the settings.
+                // The Custom registration's client id and secret come from the settings, as at
+                // sign-in; otherwise the built-in ones are used. The redirect URI comes from the
+                // settings.
                 var oauth_client = new OAuthClient()
                 {
-                    ClientId = BoxConstants.CLIENT_ID,
-                    ClientSecret = BoxConstants.CLIENT_SECRET,
+                    ClientId = settings.OAuthRegistration == Settings.CUSTOM ? settings.ClientId : BoxConstants.CLIENT_ID,
+                    ClientSecret = settings.OAuthRegistration == Settings.CUSTOM ? settings.ClientSecret : BoxConstants.CLIENT_SECRET,
                     RedirectUri = settings.RedirectUri
                 };
 
