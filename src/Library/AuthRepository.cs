@@ -15,8 +15,8 @@ namespace PriraTor.Connectors.Box.Library
         public ISession ConnectorsSession { get; private set; }
 
         /// <summary>
-        /// The SDK's view of the same tokens. It is rebuilt from ConnectorsSession rather than
-        /// refreshed by the SDK.
+        /// The SDK's view of the same tokens. It is rebuilt from ConnectorsSession, at creation and
+        /// at each refresh.
         /// </summary>
         public OAuthSession Session { get; private set; }
 
@@ -40,7 +40,7 @@ namespace PriraTor.Connectors.Box.Library
             // the last fetch produced.
             await session.GetTokenAsync().ConfigureAwait(false);
             var token = session.CurrentToken;
-            var box_session = new OAuthSession(token.AccessToken, token.RefreshToken, (int)token.ExpiresAt.Value.Ticks, token.TokenType);
+            var box_session = new OAuthSession(token.AccessToken, token.RefreshToken, (int)(token.ExpiresAt.Value.ToUniversalTime() - DateTime.UtcNow).TotalSeconds, token.TokenType);
             return new AuthRepository(session, box_session);
         }
 
@@ -73,7 +73,9 @@ namespace PriraTor.Connectors.Box.Library
             this.ConnectorsSession.Invalidate();
             await this.ConnectorsSession.GetTokenAsync().ConfigureAwait(false);
             var token = this.ConnectorsSession.CurrentToken;
-            return new OAuthSession(token.AccessToken, token.RefreshToken, (int)token.ExpiresAt.Value.Ticks, token.TokenType);
+            this.Session = new OAuthSession(token.AccessToken, token.RefreshToken, (int)(token.ExpiresAt.Value.ToUniversalTime() - DateTime.UtcNow).TotalSeconds, token.TokenType);
+            this.SessionAuthenticated?.Invoke(this, new SessionAuthenticatedEventArgs(this.Session));
+            return this.Session;
         }
     }
 }

@@ -15,7 +15,10 @@ namespace Box.V2.Auth
         public string AccessToken { get; }
     }
 
-    public class SessionAuthenticatedEventArgs : EventArgs { }
+    public class SessionAuthenticatedEventArgs : EventArgs
+    {
+        public SessionAuthenticatedEventArgs(OAuthSession session) { }
+    }
 
     /// <summary>Where the client gets its session, and a new one when a request is refused.</summary>
     public interface IAuthRepository
