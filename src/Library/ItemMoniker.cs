@@ -36,8 +36,8 @@ namespace PriraTor.Connectors.Box.Library
 
             var index = moniker_string.LastIndexOf(DELIMITER);
 
-            // Without a delimiter the whole string is taken as the id and is not unescaped, unlike
-            // the id after a delimiter.
+            // Without a delimiter the whole string is taken as the id, unescaped as Serialise
+            // escaped it.
             if (index > -1)
             {
                 name = moniker_string.Substring(0, index).TrimEnd();
@@ -46,7 +46,7 @@ namespace PriraTor.Connectors.Box.Library
             else
             {
                 name = string.Empty;
-                id = moniker_string;
+                id = Uri.UnescapeDataString(moniker_string);
             }     
 
             return new ItemMoniker

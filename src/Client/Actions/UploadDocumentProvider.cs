@@ -143,7 +143,7 @@ namespace PriraTor.Connectors.Box.Client.Actions {
 								var task = client.GetEnterpriseMetadataTemplateAsync(fieldset.MetadataType).GetAwaiter();
 								var result = task.GetResult();
 								if (result.Success) {
-									var field = result.Value.Fields.Where(x => x.Key == field_name).First();
+									var field = result.Value.Fields.Where(x => x.Key == field_name).FirstOrDefault();
 									if (field?.Options != null && field.Options.Any()) {
 										var options = field.Options.Select(x => x.Key).ToArray();
 										var title = "Choose Enum value";
@@ -161,7 +161,7 @@ namespace PriraTor.Connectors.Box.Client.Actions {
 								var task = client.GetEnterpriseMetadataTemplateAsync(fieldset.MetadataType).GetAwaiter();
 								var result = task.GetResult();
 								if (result.Success) {
-									var field = result.Value.Fields.Where(x => x.Key == field_name).First();
+									var field = result.Value.Fields.Where(x => x.Key == field_name).FirstOrDefault();
 									if (field?.Options != null && field.Options.Any()) {
 										var options = field.Options.Select(x => x.Key).ToArray();
 										var title = "Choose Multi Select value";

@@ -49,12 +49,13 @@ namespace PriraTor.Connectors.Sdk.Common
         // ".pdf".
         extension = "." + extension.TrimStart(new char[] { '.' });
         // file extension found?
-        RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(extension);
-        if (regKey != null) {
-          // Content Type value present?
-          object contentType = regKey.GetValue("Content Type");
-          if (contentType != null) {
-            return contentType.ToString();
+        using (RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(extension)) {
+          if (regKey != null) {
+            // Content Type value present?
+            object contentType = regKey.GetValue("Content Type");
+            if (contentType != null) {
+              return contentType.ToString();
+            }
           }
         }
       }
