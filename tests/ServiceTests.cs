@@ -110,6 +110,8 @@ namespace PriraTor.Connectors.Box.Tests
                 }
                 Assert.Equal(StatusCodes.Error, Lookup(host, "MetadataSingleSelect", "MetadataType", "invoice", "AttributeName", "tags").Status);
                 Assert.Equal(StatusCodes.Error, Lookup(host, "MetadataMultiSelect", "MetadataType", "invoice", "AttributeName", "nope").Status);
+                File.WriteAllText(Path.Combine(host.Account, "metadata_templates.json"), "[");
+                Assert.Equal(StatusCodes.Error, Lookup(host, "MetadataType").Status);
             }
         }
 
