@@ -41,7 +41,7 @@ namespace PriraTor.Connectors.Box.Client
             actions.RegsiterType<IJobImportDocument, JobImportDocumentProvider>(() => new JobImportDocumentProvider(this));
             actions.RegsiterType<IJobImportDocuments, JobImportDocumentsProvider>(() => new JobImportDocumentsProvider(this));
             actions.RegsiterType<IJobOutputDocument, JobOutputDocumentProvider>(() => new JobOutputDocumentProvider(this));
-            actions.RegsiterType<IKfiBrowse, KfiBrowsesDocumentProvider>(() => new KfiBrowsesDocumentProvider(this));
+            actions.RegsiterType<IKfiBrowse, KfiBrowseDocumentProvider>(() => new KfiBrowseDocumentProvider(this));
             actions.RegsiterType<IKfiBrowse, KfiBrowseFolderProvider>(() => new KfiBrowseFolderProvider(this));
             actions.RegsiterType<IKfiBrowse, KfiBrowseMetadataMultiSelectProvider>(() => new KfiBrowseMetadataMultiSelectProvider(this));
             actions.RegsiterType<IKfiBrowse, KfiBrowseMetadataSingleSelectProvider>(() => new KfiBrowseMetadataSingleSelectProvider(this));

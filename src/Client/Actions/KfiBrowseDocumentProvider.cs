@@ -18,9 +18,9 @@ namespace PriraTor.Connectors.Box.Client.Actions
 	/// action, which returns a serialised moniker.
 	/// </summary>
 	[ActionDescriptor("BrowseDocuments", "Browse or search Documents", Description = "Browse for a Document")]
-	internal class KfiBrowsesDocumentProvider : KfiBrowseBaseProvider, IKfiBrowse, IActionProvider
+	internal class KfiBrowseDocumentProvider : KfiBrowseBaseProvider, IKfiBrowse, IActionProvider
 	{
-		public KfiBrowsesDocumentProvider(Connector connector)
+		public KfiBrowseDocumentProvider(Connector connector)
 			: base(connector)
 		{
 
