@@ -605,9 +605,9 @@ namespace PriraTor.Connectors.Box.Library
 
 				foreach (var file_id in delete_file_ids)
 				{
-					var download_result = await DeleteFileAsync(file_id).ConfigureAwait(false);
+					var delete_result = await DeleteFileAsync(file_id).ConfigureAwait(false);
 
-					if (!download_result.Success)
+					if (!delete_result.Success)
 					{
 						return ClientResult<IList<string>>.Error("Unable to delete Box file " + file_id);
 					}

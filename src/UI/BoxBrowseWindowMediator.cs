@@ -70,10 +70,10 @@ namespace PriraTor.Connectors.Box.UI
         // Documents have no children, so any other item kind yields null rather than an empty
         // list.
         if (browse_item is BoxViewerItemRoot || browse_item is BoxViewerItemFolder) {
-          var folder = await Client.GetFolderChildrenAsync(browse_item.Id).ConfigureAwait(false);
-          ThrowIfFailed(folder);
+          var children = await Client.GetFolderChildrenAsync(browse_item.Id).ConfigureAwait(false);
+          ThrowIfFailed(children);
           // Children that are not BoxItem become null entries in the list.
-          items = folder.Value.Select(x => FromObject(x)).ToList();
+          items = children.Value.Select(x => FromObject(x)).ToList();
         }
       }
       catch (Exception ex) {
@@ -207,8 +207,8 @@ namespace PriraTor.Connectors.Box.UI
           return true;
         }
       }
-      catch (Exception ev) {
-        LogException(ev);
+      catch (Exception ex) {
+        LogException(ex);
       }
       return false;
     }
@@ -282,9 +282,9 @@ namespace PriraTor.Connectors.Box.UI
           if (search_obj.Scope.IsSupersetOf(new BrowseObjectDefinitions(BrowseTypes.FOLDER, BrowseTypes.DOCUMENT))) {
             // The folder search context, if present, limits the search to that folder; a null id
             // means no such limit.
-            var folder = await Client.SearchAsync(search_obj.SearchTerm, context_id).ConfigureAwait(false);
-            ThrowIfFailed(folder);
-            items = folder.Value.Select(x => FromObject(x)).ToList();
+            var found = await Client.SearchAsync(search_obj.SearchTerm, context_id).ConfigureAwait(false);
+            ThrowIfFailed(found);
+            items = found.Value.Select(x => FromObject(x)).ToList();
           }
           else if (search_obj.Scope.Contains(BrowseTypes.FOLDER)) {
             var folder = await Client.SearchFoldersAsync(search_obj.SearchTerm, context_id).ConfigureAwait(false);

@@ -185,9 +185,9 @@ namespace PriraTor.Connectors.Box.Client.Actions
 
                 // An empty or missing folder value gives a null ImportFolder rather than a
                 // deserialisation attempt.
-                var archiveFolderValue = action_settings[IMPORT_FOLDER_PROPERTY_ID].Value;
+                var importFolderValue = action_settings[IMPORT_FOLDER_PROPERTY_ID].Value;
 
-                ImportFolder = string.IsNullOrEmpty(archiveFolderValue) ? null : ItemMoniker.Deserialise(archiveFolderValue);
+                ImportFolder = string.IsNullOrEmpty(importFolderValue) ? null : ItemMoniker.Deserialise(importFolderValue);
 
                 // Reads the limit with a default of 0, which the setting description defines as
                 // unlimited.

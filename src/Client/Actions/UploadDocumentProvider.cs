@@ -59,11 +59,11 @@ namespace PriraTor.Connectors.Box.Client.Actions {
 				if (!_connector.CreateClient(context, connection_settings, out var client))
 					return ActionResult.Fail;
 
-				var x = client.GetEnterpriseMetadataTemplateAsync(metadata_type).GetAwaiter().GetResult();
-				if (x.Success) {
-					var metadata_type_field_set = custom_fields.AddFieldSet(x.Value.TemplateKey, Fields.FIELD_TYPES);
+				var template = client.GetEnterpriseMetadataTemplateAsync(metadata_type).GetAwaiter().GetResult();
+				if (template.Success) {
+					var metadata_type_field_set = custom_fields.AddFieldSet(template.Value.TemplateKey, Fields.FIELD_TYPES);
 					metadata_type_field_set.AvailableFieldTypes = Fields.FIELD_TYPES;
-					foreach (var prop in x.Value.Fields) {
+					foreach (var prop in template.Value.Fields) {
 						var type = GetType(prop);
 						// Select-type fields are flagged through the last AddField argument. For
 						// every other type the flag is false.
@@ -100,10 +100,10 @@ namespace PriraTor.Connectors.Box.Client.Actions {
 				switch (field_name) {
 					case Fields.FIELD_NAME_FOLDER:
 						mediator = new BoxBrowseWindowMediator(client, new BrowseObjectDefinition[] { BrowseTypes.FOLDER });
-						var presenter1 = new BrowseWindowPresenter(mediator, fieldset.Folder?.Id);
+						var presenter = new BrowseWindowPresenter(mediator, fieldset.Folder?.Id);
 						// ShowBrowseWindow's result is compared with true, so both a false result
 						// and no result count as not chosen and fall through to Cancel.
-						if (DialogUtil.ShowBrowseWindow(presenter1, context, settings.FormPosition, out global::Box.V2.Models.BoxFolder folder) == true) {
+						if (DialogUtil.ShowBrowseWindow(presenter, context, settings.FormPosition, out global::Box.V2.Models.BoxFolder folder) == true) {
 							var selected_folder = new ItemMoniker { Id = folder.Id, Name = folder.Name };
 							// The field stores the serialised id-and-name moniker, which
 							// Fields.Load turns back into Folder through DeserialiseOrNull.
@@ -117,9 +117,9 @@ namespace PriraTor.Connectors.Box.Client.Actions {
 						var result_meta = task_meta.GetResult();
 						if (result_meta.Success) {
 							var meta_types = result_meta.Value.Select(x => x.TemplateKey).ToArray();
-							var temp = result_meta.Value.Select(x => x.DisplayName).ToList();
+							var meta_type_names = result_meta.Value.Select(x => x.DisplayName).ToList();
 							var title = "Choose Metadata Type";
-							if (context.FormTools.ShowChooseFromListForm(title, "", temp, null, false, out IEnumerable<int> indexes, null, context.OwnerWindow) == ActionResult.Success) {
+							if (context.FormTools.ShowChooseFromListForm(title, "", meta_type_names, null, false, out IEnumerable<int> indexes, null, context.OwnerWindow) == ActionResult.Success) {
 								// Single choice is requested (false), so only the first returned
 								// index is used. It indexes meta_types, which stays aligned with
 								// the displayed names because both come from the same sequence.

@@ -319,11 +319,11 @@ namespace PriraTor.Connectors.Box.Service.Actions
           return new LookupValuesResult(StatusCodes.Error, metadata_result.ErrorMessage);
         }
 
-        var metadata_template = metadata_result.Value;
+        var metadata_templates = metadata_result.Value;
 
         // Templates are shown by DisplayName and return TemplateKey, sorted by key. The key is
         // what the other lookups expect in their "MetadataType" setting.
-        IEnumerable<LookupValue> lookup_values = metadata_template.NonNull()
+        IEnumerable<LookupValue> lookup_values = metadata_templates.NonNull()
                                                             .OrderBy(x => x.TemplateKey)
                                                             .Select(x => new LookupValue { Name = x.DisplayName, Value = x.TemplateKey });
 

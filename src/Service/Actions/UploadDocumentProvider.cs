@@ -275,13 +275,13 @@ namespace PriraTor.Connectors.Box.Service.Actions
 				var metadata_result = await box_client.GetEnterpriseMetadataTemplateAsync(metadata_type).ConfigureAwait(false);
 				if (metadata_result.Success)
 				{
-					var tkey = metadata_result.Value.TemplateKey;
+					var template_key = metadata_result.Value.TemplateKey;
 					foreach (var prop in metadata_result.Value.Fields)
 					{
 						var type = MapMetadataType(prop);
 						// The name must keep the shape CUSTOM_FIELD_PATTERN expects, or
 						// ReadActionFields will skip the value.
-						var custom_field_name = $@"Mixins:{tkey}:{prop.Key}";
+						var custom_field_name = $@"Mixins:{template_key}:{prop.Key}";
 						custom_fields.AddField(custom_field_name, "", false, Fields.FIELD_TYPES, type);
 						context.LogDebugMessage(LogLevel.Verbose, $@"Added custom field: {prop.DisplayName}");
 					}
