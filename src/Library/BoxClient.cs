@@ -317,7 +317,7 @@ namespace PriraTor.Connectors.Box.Library
 			});
 		}
 
-        public Task<ClientResult<global::Box.V2.Models.BoxFile>> UploadFileAsync(string file_path, global::Box.V2.Models.BoxFileRequest upload_request, string upload_folder_id = null, string template_name = null, Dictionary<string, object> metadata_values = null)
+        public Task<ClientResult<BoxFile>> UploadFileAsync(string file_path, BoxFileRequest upload_request, string upload_folder_id = null, string template_name = null, Dictionary<string, object> metadata_values = null)
         {
 			return ClientCall(async () =>
 			{
@@ -352,7 +352,7 @@ namespace PriraTor.Connectors.Box.Library
 					}
 
 					bool upload_object_existed = false;
-					global::Box.V2.Models.BoxFile uploaded_file;
+					BoxFile uploaded_file;
 
 					using (var stream = new FileStream(file_path, FileMode.Open, FileAccess.Read))
 					{
@@ -374,28 +374,28 @@ namespace PriraTor.Connectors.Box.Library
 
 							if (result.Success)
 							{
-								return ClientResult<global::Box.V2.Models.BoxFile>.Ok(uploaded_file);
+								return ClientResult<BoxFile>.Ok(uploaded_file);
 							}
 
-							return ClientResult<global::Box.V2.Models.BoxFile>.Error(result.ErrorMessage);
+							return ClientResult<BoxFile>.Error(result.ErrorMessage);
 						}
 
-						return ClientResult<global::Box.V2.Models.BoxFile>.Ok(uploaded_file);
+						return ClientResult<BoxFile>.Ok(uploaded_file);
 					}
                     
 					LogMessage(LogLevel.Critical, "Upload file failed");
-					return ClientResult<global::Box.V2.Models.BoxFile>.Error("Upload file failed");
+					return ClientResult<BoxFile>.Error("Upload file failed");
 				}
                 
 				LogMessage(LogLevel.Critical, $"Upload folder id ({upload_folder_id}) is not valid");
-				return ClientResult<global::Box.V2.Models.BoxFile>.Error($"Upload folder id ({upload_folder_id}) is not valid");
+				return ClientResult<BoxFile>.Error($"Upload folder id ({upload_folder_id}) is not valid");
 			});
         }
 
 		/// <summary>
 		/// Uses the file's own name and extension, since no request is passed.
 		/// </summary>
-		public Task<ClientResult<global::Box.V2.Models.BoxFile>> UploadFileAsync(string file_path, string upload_folder_id = null)
+		public Task<ClientResult<BoxFile>> UploadFileAsync(string file_path, string upload_folder_id = null)
 		{
 			return UploadFileAsync(file_path, null, upload_folder_id);
 		}
@@ -543,7 +543,7 @@ namespace PriraTor.Connectors.Box.Library
 
 					if (delete_server_file)
 					{
-						var delete_result = await DeleteFileAsync(file_id).ConfigureAwait(false);
+						await DeleteFileAsync(file_id).ConfigureAwait(false);
 					}
 
 					return ClientResult<string>.Ok(output_file_path);
@@ -724,7 +724,7 @@ namespace PriraTor.Connectors.Box.Library
 		{
 			return ClientCall(async () =>
 			{
-				var results = await _service.MetadataManager.CreateFileMetadataAsync(file_id, metadata_values, "enterprise", template_name).ConfigureAwait(false);
+				await _service.MetadataManager.CreateFileMetadataAsync(file_id, metadata_values, "enterprise", template_name).ConfigureAwait(false);
 
 				return ClientResult.Ok();
 			});

@@ -17,7 +17,7 @@ namespace PriraTor.Connectors.Box.UI
       // Size is shown only when known, and Properties is left untouched when it is not.
       if (doc.Size != null) {
         Properties = new System.Collections.Generic.Dictionary<string, object> {
-          { "Size", CommonFunctions.FormatFileSize(((int)doc.Size.Value)) },
+          { "Size", CommonFunctions.FormatFileSize((int)doc.Size.Value) },
         };
       }
       // No ContainerType is set, so documents never get the create-folder menu entry.

@@ -64,7 +64,7 @@ namespace PriraTor.Connectors.Box.Client.Actions
                 // folder is configured, a null id is passed.
                 var form = new BrowseWindowPresenter(new BoxBrowseWindowMediator(client, BrowseTypes.DOCUMENT), settings.ImportFolder?.Id);
 
-                var selected_file_box = (global::Box.V2.Models.BoxFile) null;
+                global::Box.V2.Models.BoxFile selected_file_box = null;
 
                 // Only an explicit true counts as a selection. Any other result falls through to
                 // NoMapping.
@@ -131,7 +131,7 @@ namespace PriraTor.Connectors.Box.Client.Actions
                 {
                     var form = new BrowseWindowPresenter(new BoxBrowseWindowMediator(client, BrowseTypes.FOLDER), settings.ImportFolder?.Id);
 
-                    var selected_folder = (global::Box.V2.Models.BoxFolder) null;
+                    global::Box.V2.Models.BoxFolder selected_folder = null;
 
                     e.Context.LogDebugMessage(LogLevel.Verbose, "Showing Browse Form");
 

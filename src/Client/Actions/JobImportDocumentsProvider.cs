@@ -103,7 +103,7 @@ namespace PriraTor.Connectors.Box.Client.Actions
                 {
                     var form = new BrowseWindowPresenter(new BoxBrowseWindowMediator(client, BrowseTypes.FOLDER), settings.ImportFolder?.Id);
 
-                    var selected_folder = (global::Box.V2.Models.BoxFolder) null;
+                    global::Box.V2.Models.BoxFolder selected_folder = null;
 
                     e.Context.LogDebugMessage(LogLevel.Verbose, "Showing Browse Form");
 

@@ -91,7 +91,7 @@ namespace PriraTor.Connectors.Box.Client.Actions
                     // folder, if any.
                     var form = new BrowseWindowPresenter(new BoxBrowseWindowMediator(client, BrowseTypes.FOLDER), settings.OutputFolder?.Id);
 
-                    var selected_folder = (global::Box.V2.Models.BoxFolder)null;
+                    global::Box.V2.Models.BoxFolder selected_folder = null;
 
                     e.Context.LogDebugMessage(LogLevel.Verbose, "Showing Browse Form");
 

@@ -105,14 +105,11 @@ namespace PriraTor.Connectors.Box.Client.Actions
 						return;
 					}
 
-					string[] metadata_type_values;
-					List<string> metadata_type_labels;
-					
-						// Values and labels come from the same sequence in the same order, so a
-						// chosen label index maps to the template key at that index. Example:
-						// picking the label at index 2 stores the TemplateKey at index 2.
-						metadata_type_values = templates_result.Value.Select(x => x.TemplateKey).ToArray();
-						metadata_type_labels = templates_result.Value.Select(x => x.DisplayName).ToList();
+					// Values and labels come from the same sequence in the same order, so a
+					// chosen label index maps to the template key at that index. Example:
+					// picking the label at index 2 stores the TemplateKey at index 2.
+					var metadata_type_values = templates_result.Value.Select(x => x.TemplateKey).ToArray();
+					var metadata_type_labels = templates_result.Value.Select(x => x.DisplayName).ToList();
 
 					e.Context.LogDebugMessage(LogLevel.Debug, "Showing Browse Form");
 

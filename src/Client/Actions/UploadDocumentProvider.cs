@@ -113,8 +113,7 @@ namespace PriraTor.Connectors.Box.Client.Actions {
 						}
 						break;
 					case Fields.FIELD_NAME_METADATA_TYPE: {
-						var task_meta = client.GetEnterpriseMetadataTemplatesAsync().GetAwaiter();
-						var result_meta = task_meta.GetResult();
+						var result_meta = client.GetEnterpriseMetadataTemplatesAsync().GetAwaiter().GetResult();
 						if (result_meta.Success) {
 							var meta_types = result_meta.Value.Select(x => x.TemplateKey).ToArray();
 							var meta_type_names = result_meta.Value.Select(x => x.DisplayName).ToList();
@@ -140,8 +139,7 @@ namespace PriraTor.Connectors.Box.Client.Actions {
 						// looked up by its key in the currently chosen template.
 						switch (current_field_set.Fields[field_name].SelectedType) {
 							case Fields.FIELD_TYPE_SINGLE_SELECT: {
-								var task = client.GetEnterpriseMetadataTemplateAsync(fieldset.MetadataType).GetAwaiter();
-								var result = task.GetResult();
+								var result = client.GetEnterpriseMetadataTemplateAsync(fieldset.MetadataType).GetAwaiter().GetResult();
 								if (result.Success) {
 									var field = result.Value.Fields.Where(x => x.Key == field_name).FirstOrDefault();
 									if (field?.Options != null && field.Options.Any()) {
@@ -158,8 +156,7 @@ namespace PriraTor.Connectors.Box.Client.Actions {
 								break;
 							}
 							case Fields.FIELD_TYPE_MULTI_SELECT: {
-								var task = client.GetEnterpriseMetadataTemplateAsync(fieldset.MetadataType).GetAwaiter();
-								var result = task.GetResult();
+								var result = client.GetEnterpriseMetadataTemplateAsync(fieldset.MetadataType).GetAwaiter().GetResult();
 								if (result.Success) {
 									var field = result.Value.Fields.Where(x => x.Key == field_name).FirstOrDefault();
 									if (field?.Options != null && field.Options.Any()) {

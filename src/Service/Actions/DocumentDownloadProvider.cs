@@ -72,8 +72,6 @@ namespace PriraTor.Connectors.Box.Service.Actions
 
         context.LogDebugMessage(LogLevel.Verbose, "Getting document by id '" + node_id + "'");
 
-        FileStream fileStream = null;
-
         // download the file to temporary location
         var temp_path = Path.GetTempPath();
         // The temp folder is passed as the destination and the call returns the downloaded path,
@@ -95,7 +93,7 @@ namespace PriraTor.Connectors.Box.Service.Actions
         // DeleteOnClose removes the temp file when the caller disposes the stream, so the caller
         // owns its cleanup. FileShare.Read lets other readers open it while the stream is held.
         // OpenOrCreate gives an empty stream rather than an exception if the file is missing.
-        fileStream = new FileStream(full_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+        var fileStream = new FileStream(full_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
         return new GetContentStreamResult
         {

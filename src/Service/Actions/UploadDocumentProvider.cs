@@ -150,8 +150,7 @@ namespace PriraTor.Connectors.Box.Service.Actions
 			/// </summary>
 			public Dictionary<string, object> ReadActionFields(IFieldSet field_set)
 			{
-				Dictionary<string, object> ret_val = null;
-				ret_val = new Dictionary<string, object>();
+				var ret_val = new Dictionary<string, object>();
 
 				foreach (var f in field_set.Fields)
 				{
