@@ -514,40 +514,39 @@ namespace PriraTor.Connectors.Box.Library
 
 				// The content is fetched before the file's information, whose Name then sets the
 				// local file name.
-				using (var stream = await _service.FilesManager.DownloadAsync(file_id).ConfigureAwait(false))
+				using var stream = await _service.FilesManager.DownloadAsync(file_id).ConfigureAwait(false);
+
+				LogMessage(LogLevel.Trace, $"Download file completed");
+
+                var file = await _service.FilesManager.GetInformationAsync(file_id).ConfigureAwait(false);
+
+                // A null output directory falls back to the user's temp folder.
+                string output_base_directory = output_directory ?? Path.GetTempPath();
+                string output_file_path = Path.Combine(output_base_directory, file.Name);
+
+                // The server-supplied file name is joined to a local path, so it is checked before
+                // anything is created or written.
+                if (!IsInsideDirectory(output_base_directory, output_file_path))
+                {
+                    LogMessage(LogLevel.Critical, $"Box file {file_id} has a name that does not resolve inside the output directory");
+                    return ClientResult<string>.Error($"Box file {file_id} has a name that does not resolve inside the output directory");
+                }
+
+                // Makes sure the target directory exists before FileStream creates the file.
+                // FileMode.Create overwrites an existing file of the same name.
+                PathUtil.CreateDirectoryIfNotExists(output_file_path);
+
+                using (var file_stream = new FileStream(output_file_path, FileMode.Create, FileAccess.Write))
 				{
-					LogMessage(LogLevel.Trace, $"Download file completed");
-
-                    var file = await _service.FilesManager.GetInformationAsync(file_id).ConfigureAwait(false);
-
-                    // A null output directory falls back to the user's temp folder.
-                    string output_base_directory = output_directory ?? Path.GetTempPath();
-                    string output_file_path = Path.Combine(output_base_directory, file.Name);
-
-                    // The server-supplied file name is joined to a local path, so it is checked before
-                    // anything is created or written.
-                    if (!IsInsideDirectory(output_base_directory, output_file_path))
-                    {
-                        LogMessage(LogLevel.Critical, $"Box file {file_id} has a name that does not resolve inside the output directory");
-                        return ClientResult<string>.Error($"Box file {file_id} has a name that does not resolve inside the output directory");
-                    }
-
-                    // Makes sure the target directory exists before FileStream creates the file.
-                    // FileMode.Create overwrites an existing file of the same name.
-                    PathUtil.CreateDirectoryIfNotExists(output_file_path);
-
-                    using (var file_stream = new FileStream(output_file_path, FileMode.Create, FileAccess.Write))
-					{
-						stream.CopyTo(file_stream);
-					}
-
-					if (delete_server_file)
-					{
-						await DeleteFileAsync(file_id).ConfigureAwait(false);
-					}
-
-					return ClientResult<string>.Ok(output_file_path);
+					stream.CopyTo(file_stream);
 				}
+
+				if (delete_server_file)
+				{
+					await DeleteFileAsync(file_id).ConfigureAwait(false);
+				}
+
+				return ClientResult<string>.Ok(output_file_path);
 			});
 		}
 
